@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Microsoft.VisualBasic;
 using System.IO;
+using System.Text;
 
 namespace BrenzRemoverTool
 {
@@ -24,6 +25,7 @@ namespace BrenzRemoverTool
             int filesFailed = 0;
             string sRecTarget;
             StreamReader reader;
+            Encoding encoding;
             StreamWriter writer2;
             int FilesTotal = 0;
             string Folder;
@@ -57,7 +59,9 @@ namespace BrenzRemoverTool
                     {
                         fileInfo = file;
                         FilesTotal += 1;
-                        reader = new StreamReader(file.FullName);
+                        // Latin-1 maps each byte to one character, so a page without a byte order
+                        // mark is written back byte for byte whatever its encoding.
+                        reader = new StreamReader(file.FullName, Encoding.GetEncoding(28591), true);
                         sText = reader.ReadToEnd();
 
                         if (sText.Contains(sRecTarget))
@@ -78,8 +82,9 @@ namespace BrenzRemoverTool
                             else
                             {
                                 // revert changes
+                                encoding = reader.CurrentEncoding;
                                 reader.Close();
-                                writer2 = new StreamWriter(file.FullName);
+                                writer2 = new StreamWriter(file.FullName, false, encoding);
                                 // Every occurrence is removed, so a page infected twice is cleaned
                                 // in one pass.
                                 sText = sText.Replace(sRecTarget, "");

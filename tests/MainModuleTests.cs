@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace BrenzRemoverTool.Tests
@@ -48,18 +50,22 @@ namespace BrenzRemoverTool.Tests
             string infected = Path.Combine(site, "pages", "infected.aspx");
             string clean = Path.Combine(site, "pages", "clean.aspx");
             string readOnly = Path.Combine(site, "pages", "readonly.aspx");
-            File.WriteAllText(infected, "<p>" + Iframe + "</p>" + Iframe);
+            string wide = Path.Combine(site, "pages", "wide.aspx");
+            Encoding latin1 = Encoding.GetEncoding(28591);
+            File.WriteAllText(infected, "<p>caf\u00e9" + Iframe + "</p>" + Iframe, latin1);
+            File.WriteAllText(wide, "<p>\u0142\u00f3d\u017a</p>" + Iframe, Encoding.Unicode);
             File.WriteAllText(clean, "<p>clean</p>");
             File.WriteAllText(readOnly, Iframe);
             new FileInfo(readOnly).IsReadOnly = true;
 
             string output = Run(site);
 
-            Assert.Equal("<p></p>", File.ReadAllText(infected));
+            Assert.Equal(latin1.GetBytes("<p>caf\u00e9</p>"), File.ReadAllBytes(infected));
+            Assert.Equal(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("<p>\u0142\u00f3d\u017a</p>")), File.ReadAllBytes(wide));
             Assert.Equal("<p>clean</p>", File.ReadAllText(clean));
             Assert.Equal(Iframe, File.ReadAllText(readOnly));
             string log = File.ReadAllText(Path.Combine(site, "BrenzRemoverLog.txt"));
-            foreach (string count in new[] { "Total file count : 3", "Not infected : 1", "Infected : 2", "Recovered : 1", "Failed : 1" })
+            foreach (string count in new[] { "Total file count : 4", "Not infected : 1", "Infected : 3", "Recovered : 2", "Failed : 1" })
             {
                 Assert.Contains(count, output);
                 Assert.Contains(count, log);
