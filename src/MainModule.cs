@@ -19,7 +19,7 @@ namespace BrenzRemoverTool
             string sText;
             DirectoryInfo dirInfo;
             int filesInfected = 0;
-            StreamWriter writer;
+            StreamWriter writer = null;
             int filesNotInfected = 0;
             int filesRecovered = 0;
             int filesFailed = 0;
@@ -128,6 +128,8 @@ namespace BrenzRemoverTool
             {
                 // Any exception stops the whole scan, and no summary counts are printed.
                 Console.WriteLine(ex.Message);
+                if (writer != null)
+                    writer.Close();
                 Console.ReadLine();
             }
         }
