@@ -28,8 +28,6 @@ namespace BrenzRemoverTool
             Encoding encoding;
             StreamWriter writer2;
             int FilesTotal = 0;
-            string Folder;
-            FileInfo fileInfo;
 
             try
             {
@@ -49,15 +47,13 @@ namespace BrenzRemoverTool
 
                 // Only direct subfolders are scanned; pages in the working directory itself are
                 // skipped.
-                foreach (string pathLoop in Directory.GetDirectories(path))
+                foreach (string folder in Directory.GetDirectories(path))
                 {
-                    Folder = pathLoop;
-                    dirInfo = new DirectoryInfo(Folder);
+                    dirInfo = new DirectoryInfo(folder);
 
                     // Only the top level of each subfolder is searched, not deeper folders.
                     foreach (FileInfo file in dirInfo.GetFiles("*.aspx"))
                     {
-                        fileInfo = file;
                         FilesTotal += 1;
                         // Latin-1 maps each byte to one character, so a page without a byte order
                         // mark is written back byte for byte whatever its encoding.
@@ -69,7 +65,7 @@ namespace BrenzRemoverTool
                             filesInfected += 1;
                             // A read-only page is counted as both infected and failed, so Infected
                             // always equals Recovered plus Failed.
-                            if (fileInfo.IsReadOnly == true)
+                            if (file.IsReadOnly == true)
                             {
                                 filesFailed += 1;
                                 // The reader is closed before any writing so the same file can be
