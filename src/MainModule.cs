@@ -26,7 +26,7 @@ namespace BrenzRemoverTool
             string sRecTarget;
             StreamReader reader;
             Encoding encoding;
-            StreamWriter writer2;
+            StreamWriter pageWriter;
             int FilesTotal = 0;
 
             try
@@ -80,12 +80,12 @@ namespace BrenzRemoverTool
                                 // revert changes
                                 encoding = reader.CurrentEncoding;
                                 reader.Close();
-                                writer2 = new StreamWriter(file.FullName, false, encoding);
+                                pageWriter = new StreamWriter(file.FullName, false, encoding);
                                 // Every occurrence is removed, so a page infected twice is cleaned
                                 // in one pass.
                                 sText = sText.Replace(sRecTarget, "");
-                                writer2.Write(sText);
-                                writer2.Close();
+                                pageWriter.Write(sText);
+                                pageWriter.Close();
                                 filesRecovered += 1;
                                 writer.WriteLine("[INFECTED; RECOVERED; " + file.FullName);
                                 Console.WriteLine("[INFECTED; RECOVERED; " + file.FullName);
